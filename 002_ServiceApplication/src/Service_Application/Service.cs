@@ -41,7 +41,7 @@ namespace Service_Application
             set { lock (_udpListenerLock) { _udpListenerStarted = value; } }
         }
 
-        string UDP_S_IP = "192.168.150.253";
+        string UDP_S_IP = System.Configuration.ConfigurationManager.AppSettings["UDP_S_IP"];
         int UDP_S_Port = 11110;
 
         static void Main(string[] args)

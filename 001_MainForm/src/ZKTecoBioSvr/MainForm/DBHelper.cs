@@ -7,12 +7,12 @@ namespace DatabaseConnection
 	public class DBHelper : IDisposable
 	{
 
-		private string _server = "192.168.150.253";
+		private string _server = System.Configuration.ConfigurationManager.AppSettings["server"];
 		private string _database = "biometric_service";
 		private string _username = "bio_user";
 		private string _password = "<password>";
 		private int _port = 3306;
-		private string _server_2 = "192.168.150.253";
+		private string _server_2 = System.Configuration.ConfigurationManager.AppSettings["server_2"];
 		private string _database_2 = "timemanagement";
 		private string _username_2 = "hr_user";
 		private string _password_2 = "<password_2>";
