@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+using Service_Application;
+using Verifide.ServiceUtils;
+using Xunit;
+
+namespace Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void Starts_under_mono_service_and_restarts_on_udp_command()
+        {
+            Db.Execute("DELETE FROM biometric_act_logs");
+            Db.Execute("DELETE FROM biometric_access_devices");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service_Application.exe");
+            string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(work);
+
+            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(work, "service.lock") + " \"" + exe + "\"");
+            start.UseShellExecute = false;
+            start.WorkingDirectory = Path.GetDirectoryName(exe);
+            start.EnvironmentVariables["ZKEM_DEVICES"] = work;
+            start.EnvironmentVariables["LANG"] = "en_US.UTF-8";
+            using (Process service = Process.Start(start))
+            using (UdpClient monitor = new UdpClient())
+            {
+                try
+                {
+                    monitor.Client.ReceiveTimeout = 1000;
+                    monitor.Connect(IPAddress.Loopback, 11113);
+                    string answer = null;
+                    for (int tries = 0; answer == null && tries < 30; tries++)
+                    {
+                        Thread.Sleep(500);
+                        answer = Send(monitor, "HELLO");
+                    }
+                    Assert.Equal("Wrong Command", answer);
+                    Assert.True(Db.Logged("Biometric Service Application Started"));
+
+                    Assert.Equal("Service is now going to restart", Send(monitor, "RESTART"));
+                    Assert.True(service.WaitForExit(20000));
+                    Assert.Equal(1, service.ExitCode);
+                }
+                finally
+                {
+                    if (!service.HasExited)
+                    {
+                        service.Kill();
+                    }
+                }
+            }
+        }
+
+        private static string Send(UdpClient client, string command)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(command);
+            client.Send(bytes, bytes.Length);
+            try
+            {
+                IPEndPoint from = null;
+                return Encoding.UTF8.GetString(client.Receive(ref from));
+            }
+            catch (SocketException)
+            {
+                return null;
+            }
+        }
+
+        [Fact]
+        public void Installer_registers_an_automatic_LocalSystem_service_that_restarts_on_failure()
+        {
+            MyWindowsServiceInstaller installer = new MyWindowsServiceInstaller();
+
+            ServiceProcessInstaller process = Assert.IsType<ServiceProcessInstaller>(installer.Installers[0]);
+            Assert.Equal(ServiceAccount.LocalSystem, process.Account);
+            ServiceInstallerEx service = Assert.IsType<ServiceInstallerEx>(installer.Installers[1]);
+            Assert.Equal("Biometric Logs Service", service.ServiceName);
+            Assert.Equal(ServiceStartMode.Automatic, service.StartType);
+            Assert.Equal(3, service.FailureActions.Count);
+            Assert.All(service.FailureActions, action =>
+            {
+                Assert.Equal(RecoverAction.RestartService, action.Type);
+                Assert.Equal(60000, action.Delay);
+            });
+            Assert.True(service.StartOnInstall);
+        }
+    }
+}
