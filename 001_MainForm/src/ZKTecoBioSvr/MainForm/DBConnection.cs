@@ -149,7 +149,7 @@ namespace DatabaseConnection
             OdbcConnection MySqlCon = new OdbcConnection(SQLConnection);
             DataTable dt = DAL_RetrieveData(objCommand);
 
-            for (int i = 0; i < dt.Rows.Count-1; i++)
+            for (int i = 0; i < dt.Rows.Count; i++)
             {
                 String tableName = dt.Rows[i][0].ToString();
                 String Sql = "SELECT * FROM `" + tableName.Replace("`", "``") + "`";
