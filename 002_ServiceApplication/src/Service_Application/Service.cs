@@ -164,7 +164,7 @@ namespace Service_Application
 
                 if (hasError == false)
                 {
-                    if (Pending_BioLogs.Count > 1)
+                    if (Pending_BioLogs.Count > 0)
                     {
                         Pending_BioLogs.RemoveAt(0);
                         Save_Pending_BioLogs();
@@ -343,7 +343,7 @@ namespace Service_Application
 
                 if (hasError == false)
                 {
-                    if (Pending_SortedLogs.Count > 1)
+                    if (Pending_SortedLogs.Count > 0)
                     {
                         Pending_SortedLogs.RemoveAt(0);
                         Save_Pending_SortedLogs();
@@ -443,6 +443,7 @@ namespace Service_Application
         {
             List<List<Bio_User_Info>> All_Bio_User = new List<List<Bio_User_Info>>();
             List<Bio_Communication> bio_com = new List<Bio_Communication>();
+            List<Bio_Communication> bio_com_users = new List<Bio_Communication>(); //the devices of All_Bio_User, in its order
             bool hasError = false;
             try
             {
@@ -465,6 +466,7 @@ namespace Service_Application
                     if (lst.Count > 0)
                     {
                         All_Bio_User.Add(lst);
+                        bio_com_users.Add(bio);
                     }
                     else
                     {
@@ -492,12 +494,12 @@ namespace Service_Application
                                     int index = All_Bio_User[x].FindIndex(isCurrentUser);
                                     if (index < 0)
                                     {
-                                        All_Bio_User[i][y].lst_dev_com.Add(bio_com[x]);
+                                        All_Bio_User[i][y].lst_dev_com.Add(bio_com_users[x]);
                                         needToUpload = true;
                                     }
                                     else
                                     {
-                                        All_Bio_User[i][y].lst_dev_com.Add(bio_com[x]);
+                                        All_Bio_User[i][y].lst_dev_com.Add(bio_com_users[x]);
                                         lst_SameUser.Add(All_Bio_User[i][y]);
                                     }
                                 }

@@ -13,12 +13,14 @@ namespace Service_Application.Class
 
             try
             {
-                Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                IPAddress send_to_address = IPAddress.Parse(IP_Add);
-                IPEndPoint sending_end_point = new IPEndPoint(send_to_address, Port_Number);
-                
-                byte[] send_buffer = Encoding.ASCII.GetBytes(UDP_Content);
-                sock.SendTo(send_buffer, sending_end_point);
+                using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    IPAddress send_to_address = IPAddress.Parse(IP_Add);
+                    IPEndPoint sending_end_point = new IPEndPoint(send_to_address, Port_Number);
+
+                    byte[] send_buffer = Encoding.ASCII.GetBytes(UDP_Content);
+                    sock.SendTo(send_buffer, sending_end_point);
+                }
             }
             catch
             {
