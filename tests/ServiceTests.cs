@@ -15,21 +15,13 @@ namespace Tests
     public class ServiceTests
     {
         [Fact]
-        public void Starts_under_mono_service_and_restarts_on_udp_command()
+        public void Starts_under_mono_service_and_restarts_on_the_monitors_udp_command()
         {
             Db.Execute("DELETE FROM biometric_act_logs");
             Db.Execute("DELETE FROM biometric_access_devices");
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service_Application.exe");
-            string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(work);
-
-            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(work, "service.lock") + " \"" + exe + "\"");
-            start.UseShellExecute = false;
-            start.WorkingDirectory = Path.GetDirectoryName(exe);
-            start.EnvironmentVariables["ZKEM_DEVICES"] = work;
-            start.EnvironmentVariables["LANG"] = "en_US.UTF-8";
-            using (Process service = Process.Start(start))
+            using (Process service = Start())
             using (UdpClient monitor = new UdpClient())
+            using (UdpClient stranger = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
             {
                 try
                 {
@@ -44,17 +36,41 @@ namespace Tests
                     Assert.Equal("Wrong Command", answer);
                     Assert.True(Db.Logged("Biometric Service Application Started"));
 
+                    // only the monitor (UDP_S_IP) may restart it
+                    stranger.Client.ReceiveTimeout = 1000;
+                    stranger.Connect(IPAddress.Loopback, 11113);
+                    Assert.Equal("Wrong Command", Send(stranger, "RESTART"));
+                    Assert.False(service.WaitForExit(1000));
+
                     Assert.Equal("Service is now going to restart", Send(monitor, "RESTART"));
                     Assert.True(service.WaitForExit(20000));
                     Assert.Equal(1, service.ExitCode);
                 }
                 finally
                 {
-                    if (!service.HasExited)
-                    {
-                        service.Kill();
-                    }
+                    Kill(service);
                 }
+            }
+        }
+
+        private static Process Start()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service_Application.exe");
+            string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(work);
+
+            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(work, "service.lock") + " \"" + exe + "\"");
+            start.UseShellExecute = false;
+            start.WorkingDirectory = Path.GetDirectoryName(exe);
+            start.EnvironmentVariables["ZKEM_DEVICES"] = work;
+            return Process.Start(start);
+        }
+
+        private static void Kill(Process service)
+        {
+            if (!service.HasExited)
+            {
+                service.Kill();
             }
         }
 

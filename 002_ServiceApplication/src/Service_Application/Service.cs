@@ -792,7 +792,7 @@ namespace Service_Application
                     string receivedCommand = Encoding.UTF8.GetString(receivedMessage);
                     dbFunction.Logs_Action("Received UDP command (" + receivedCommand + ")");
 
-                    if (receivedCommand == "RESTART")
+                    if (receivedCommand == "RESTART" && ip == this.UDP_S_IP)
                     {
                         ifRestarted = true;
                         this.UDPListenerStarted = false;
