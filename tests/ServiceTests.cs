@@ -15,7 +15,7 @@ namespace Tests
     public class ServiceTests
     {
         [Fact]
-        public void Starts_under_mono_service_and_restarts_on_the_monitors_udp_command()
+        public void Starts_under_mono_service_restarts_on_the_monitors_udp_command_and_stops()
         {
             Db.Execute("DELETE FROM biometric_act_logs");
             Db.Execute("DELETE FROM biometric_access_devices");
@@ -45,6 +45,26 @@ namespace Tests
                     Assert.Equal("Service is now going to restart", Send(monitor, "RESTART"));
                     Assert.True(service.WaitForExit(20000));
                     Assert.Equal(1, service.ExitCode);
+                }
+                finally
+                {
+                    Kill(service);
+                }
+            }
+
+            // stopped by the service manager (mono-service: SIGTERM), it ends promptly
+            Db.Execute("DELETE FROM biometric_act_logs");
+            using (Process service = Start())
+            {
+                try
+                {
+                    for (int tries = 0; !Db.Logged("Biometric Service Application Started") && tries < 30; tries++)
+                    {
+                        Thread.Sleep(500);
+                    }
+                    Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                    Assert.True(service.WaitForExit(20000));
+                    Assert.True(Db.Logged("Biometric Service Application Stopped"));
                 }
                 finally
                 {

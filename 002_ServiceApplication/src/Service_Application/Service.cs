@@ -283,7 +283,7 @@ namespace Service_Application
         private void Bio_Service_Process()
         {
             int minutes = 30;
-            while (true)
+            while (bio_shutdownEvent.WaitOne(0) == false)
             {
                 if (locks.get_Synchronizing() == false && locks.get_Processing_AntiIDLE() == false)
                 {
@@ -292,7 +292,7 @@ namespace Service_Application
                     locks.set_Accessing_Bio(false);
                 }
 
-                Thread.Sleep(new TimeSpan(0, minutes, 0));
+                bio_shutdownEvent.WaitOne(new TimeSpan(0, minutes, 0));
             }
         }
 
@@ -356,17 +356,17 @@ namespace Service_Application
         private void DB_Service_Process()
         {
             int seconds = 60;
-            while (true)
+            while (db_shutdownEvent.WaitOne(0) == false)
             {
                 Retrieve_Save_Sorted_Logs();
-                Thread.Sleep(new TimeSpan(0, seconds, 0));
+                db_shutdownEvent.WaitOne(new TimeSpan(0, seconds, 0));
             }
         }
 
         private void Thread_AntiIDLE()
         {
             int minutes = 18;
-            while (true)
+            while (IDLE_shutdownEvent.WaitOne(0) == false)
             {
                 if (locks.get_Synchronizing() == false && locks.get_Accessing_Bio() == false)
                 {
@@ -375,7 +375,7 @@ namespace Service_Application
                     locks.set_Processing_AntiIDLE(false);
                 }
 
-                Thread.Sleep(new TimeSpan(0, minutes, 0));
+                IDLE_shutdownEvent.WaitOne(new TimeSpan(0, minutes, 0));
             }
         }
 
@@ -399,15 +399,17 @@ namespace Service_Application
         private void BIOsync_Service_Process()
         {
             dbFunctions dbFunctions = new dbFunctions();
-            while (true)
+            DateTime Last_Time = DateTime.Now;
+            while (BIOsync_shutdownEvent.WaitOne(0) == false)
             {
                 try
                 {
-                    string Current_Time = DateTime.Now.ToString("T");
-                    if (Current_Time == "2:30:00 AM")
+                    DateTime Current_Time = DateTime.Now;
+                    if (Last_Time < Current_Time.Date.AddHours(2.5) && Current_Time >= Current_Time.Date.AddHours(2.5)) //2:30:00 AM passed since the last check
                     {
                         locks.set_Sync_Need(true);
                     }
+                    Last_Time = Current_Time;
 
                     if (locks.get_Sync_Need() == true && locks.get_Accessing_Bio() == false && locks.get_Processing_AntiIDLE() == false)
                     {
@@ -425,7 +427,7 @@ namespace Service_Application
                         locks.set_Sync_Need(false);
                     }
 
-                    Thread.Sleep(1000);
+                    BIOsync_shutdownEvent.WaitOne(1000);
                 }
                 catch
                 {
@@ -434,7 +436,7 @@ namespace Service_Application
 
                     dbFunctions.Logs_Action("Failed to check Time for Sync Devices");
                     udpFunction.Send_UDP("2^_^Checking for Sync Devices", this.UDP_S_IP, this.UDP_S_Port);
-                    Thread.Sleep(1000);
+                    BIOsync_shutdownEvent.WaitOne(1000);
                 }
             }
         }
