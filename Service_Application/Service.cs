@@ -30,7 +30,7 @@ namespace Service_Application
 
         Locking locks = new Locking();
 
-        private UdpClient _updListener = null;
+        private UdpClient _udpListener = null;
 
         private bool _udpListenerStarted = false;
         private object _udpListenerLock = new object();
@@ -110,7 +110,7 @@ namespace Service_Application
 
             try
             {
-                _updListener.Close();
+                _udpListener.Close();
             }
             catch (Exception e) { }
 
@@ -200,9 +200,9 @@ namespace Service_Application
                 {
                     if (czkem.Connect_Net(bio.device_ip, bio.device_port) == true)
                     {
-                        string dwMachineNumber = "";
-                        int dwEnrollNumber = 0;
-                        int dwEMachineNumber = 0;
+                        string sdwEnrollNumber = "";
+                        int idwVerifyMode = 0;
+                        int idwInOutMode = 0;
                         int dwYear = 0;
                         int dwMonth = 0;
                         int dwDay = 0;
@@ -215,24 +215,24 @@ namespace Service_Application
                         czkem.EnableDevice(1, false);
                         if (czkem.ReadGeneralLogData(1) == true)
                         {
-                            while (czkem.SSR_GetGeneralLogData(1, out dwMachineNumber, out dwEnrollNumber, out dwEMachineNumber, out dwYear, out dwMonth, out dwDay,
+                            while (czkem.SSR_GetGeneralLogData(1, out sdwEnrollNumber, out idwVerifyMode, out idwInOutMode, out dwYear, out dwMonth, out dwDay,
                             out dwHour, out dwMinute, out dwSecond, ref dwWorkCode) == true)
                             {
                                 List<string> lst = new List<string>();
                                 Bio_Logs_Info this_bioLogsInfo = new Bio_Logs_Info();
                                 try
                                 {
-                                    this_bioLogsInfo = dbFunction.Get_User_Fullname(dwMachineNumber);
+                                    this_bioLogsInfo = dbFunction.Get_User_Fullname(sdwEnrollNumber);
                                 }
                                 catch
                                 {
-                                    udpFunction.Send_UDP("2^_^Retrieving Fullname of User (ID # " + dwMachineNumber + ")", this.UDP_S_IP, this.UDP_S_Port);
-                                    dbFunction.Logs_Action("Error occurred in retrieving Fullname of User (ID # " + dwMachineNumber + ")");
+                                    udpFunction.Send_UDP("2^_^Retrieving Fullname of User (ID # " + sdwEnrollNumber + ")", this.UDP_S_IP, this.UDP_S_Port);
+                                    dbFunction.Logs_Action("Error occurred in retrieving Fullname of User (ID # " + sdwEnrollNumber + ")");
                                 }
 
                                 if (this_bioLogsInfo.user_number == "")
                                 {
-                                    this_bioLogsInfo.user_number = dwMachineNumber;
+                                    this_bioLogsInfo.user_number = sdwEnrollNumber;
                                 }
 
                                 udpFunction.Send_UDP("0^_^User BioLog (ID # " + this_bioLogsInfo.user_number + " - " + dwYear.ToString() + "-" + dwMonth.ToString() + "-" + dwDay.ToString()
@@ -243,8 +243,8 @@ namespace Service_Application
                                 logCount = (logCount + 1);
 
                                 lst.Add(this_bioLogsInfo.user_number);
-                                lst.Add(dwEnrollNumber.ToString());
-                                lst.Add(dwEMachineNumber.ToString());
+                                lst.Add(idwVerifyMode.ToString());
+                                lst.Add(idwInOutMode.ToString());
                                 lst.Add(dwYear.ToString() + "-" + dwMonth.ToString() + "-" + dwDay.ToString() + " " + dwHour.ToString() + ":" + dwMinute.ToString() + ":" + dwSecond.ToString());
                                 lst.Add(dwWorkCode.ToString());
                                 lst.Add(bio.device_id.ToString());
@@ -355,11 +355,11 @@ namespace Service_Application
 
         private void DB_Service_Process()
         {
-            int seconds = 60;
+            int minutes = 60;
             while (db_shutdownEvent.WaitOne(0) == false)
             {
                 Retrieve_Save_Sorted_Logs();
-                db_shutdownEvent.WaitOne(new TimeSpan(0, seconds, 0));
+                db_shutdownEvent.WaitOne(new TimeSpan(0, minutes, 0));
             }
         }
 
@@ -538,8 +538,8 @@ namespace Service_Application
             {
                 try
                 {
-                    int idwErrorCode = 0;
-                    czkemBio.GetDeviceStatus(1, 2, ref idwErrorCode);// 2 is Number of All Users recorded in the memory of the equipment
+                    int idwUserCount = 0;
+                    czkemBio.GetDeviceStatus(1, 2, ref idwUserCount);// 2 is Number of All Users recorded in the memory of the equipment
 
                     string sdwEnrollNumber = "";
                     string sName = "";
@@ -781,15 +781,15 @@ namespace Service_Application
 
             bool ifRestarted = false;
             int port = 11113;
-            this._updListener = new UdpClient(port);
-            this._updListener.Client.ReceiveTimeout = 3000;
+            this._udpListener = new UdpClient(port);
+            this._udpListener.Client.ReceiveTimeout = 3000;
             IPEndPoint groupEP = new IPEndPoint(IPAddress.Any, port);
 
             while (this.UDPListenerStarted)
             {
                 try
                 {
-                    byte[] receivedMessage = _updListener.Receive(ref groupEP);
+                    byte[] receivedMessage = _udpListener.Receive(ref groupEP);
                     string ip = groupEP.Address.ToString();
                     string receivedCommand = Encoding.UTF8.GetString(receivedMessage);
                     dbFunction.Logs_Action("Received UDP command (" + receivedCommand + ")");
@@ -800,12 +800,12 @@ namespace Service_Application
                         this.UDPListenerStarted = false;
 
                         byte[] msg = System.Text.Encoding.UTF8.GetBytes("Service is now going to restart");
-                        _updListener.Send(msg, msg.Length, groupEP);
+                        _udpListener.Send(msg, msg.Length, groupEP);
                     }
                     else
                     {
                         byte[] msg = System.Text.Encoding.UTF8.GetBytes("Wrong Command");
-                        _updListener.Send(msg, msg.Length, groupEP);
+                        _udpListener.Send(msg, msg.Length, groupEP);
                     }
                 }
                 catch (SocketException se)
@@ -817,7 +817,7 @@ namespace Service_Application
                     }
                 }
             }
-            _updListener.Close();
+            _udpListener.Close();
 
             if (ifRestarted == true)
             {
