@@ -299,7 +299,7 @@ namespace Service_Application
         private void Retrieve_Save_Sorted_Logs()
         {
             List<Bio_Logs_Info> lst_Logs = new List<Bio_Logs_Info>();
-            lst_Logs = dbFunction.Retrive_Sorted_List();
+            lst_Logs = dbFunction.Retrieve_Sorted_List();
 
             udpFunction.Send_UDP("0^_^Sorted BioLogs (" + lst_Logs.Count + ")", this.UDP_S_IP, this.UDP_S_Port);
             dbFunction.Logs_Action("Retrieved Sorted User BioLogs (" + lst_Logs.Count + ")");
@@ -419,7 +419,7 @@ namespace Service_Application
 
                         dbFunctions.Logs_Action("Started Synchronizing Biometrics");
                         udpFunction.Send_UDP("4^_^Started Synchronizing Biometrics", this.UDP_S_IP, this.UDP_S_Port);
-                        Synchronize_Biometetric_User();
+                        Synchronize_Biometric_User();
                         dbFunctions.Logs_Action("Done Synchronizing Biometrics");
                         udpFunction.Send_UDP("4^_^Done Synchronizing Biometrics", this.UDP_S_IP, this.UDP_S_Port);
 
@@ -441,7 +441,7 @@ namespace Service_Application
             }
         }
 
-        private void Synchronize_Biometetric_User()
+        private void Synchronize_Biometric_User()
         {
             List<List<Bio_User_Info>> All_Bio_User = new List<List<Bio_User_Info>>();
             List<Bio_Communication> bio_com = new List<Bio_Communication>();
@@ -574,13 +574,13 @@ namespace Service_Application
 
                         if (czkemBio.GetUserFaceStr(1, sdwEnrollNumber, idwFaceIndex, ref tmpDataFace, ref idwFaceLength))//get the face templates from memory //50-9
                         {
-                            thisBioUser.face_lenght = idwFaceLength;
+                            thisBioUser.face_length = idwFaceLength;
                             thisBioUser.face_tmpdata = tmpDataFace;
                             thisBioUser.face_index = idwFaceIndex; //50-9
                         }
                         else
                         {
-                            thisBioUser.face_lenght = 0;
+                            thisBioUser.face_length = 0;
                             thisBioUser.face_tmpdata = "";
                             thisBioUser.face_index = 0; //50-9
                         }
@@ -603,7 +603,7 @@ namespace Service_Application
                                 finger_info.finger_index = idwFingerIndex;
                                 finger_info.finger_tmpdata = tmpData;
                                 finger_info.finger_flag = iFlag;
-                                thisBioUser.lst_finter_print.Add(finger_info);
+                                thisBioUser.lst_finger_print.Add(finger_info);
                                 isFP = true;
                             }
                         }
@@ -614,7 +614,7 @@ namespace Service_Application
                             finger_info.finger_index = 0;
                             finger_info.finger_tmpdata = "";
                             finger_info.finger_flag = 0;
-                            thisBioUser.lst_finter_print.Add(finger_info);
+                            thisBioUser.lst_finger_print.Add(finger_info);
                         }
 
                         lst.Add(thisBioUser);
@@ -674,7 +674,7 @@ namespace Service_Application
                             //FACE
                             int idwFaceIndex = thisBioUser.face_index; //50-9
                             string tmpDataFace = thisBioUser.face_tmpdata;
-                            int idwFaceLength = thisBioUser.face_lenght;
+                            int idwFaceLength = thisBioUser.face_length;
 
                             czkemBio.SetStrCardNumber(sCardnumber);//Before you using function SetUserInfo,set the card number to make sure you can upload it to the device
                             bool isInfo = false;
@@ -682,7 +682,7 @@ namespace Service_Application
                             {
                                 isInfo = true;
                                 bool isTemplate = false;
-                                foreach (Finger_Print_Information fp_info in thisBioUser.lst_finter_print)
+                                foreach (Finger_Print_Information fp_info in thisBioUser.lst_finger_print)
                                 {
                                     int idwFingerIndex = fp_info.finger_index;
                                     string sTmpData = fp_info.finger_tmpdata;

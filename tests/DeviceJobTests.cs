@@ -109,7 +109,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Synchronize_Biometetric_User_copies_each_device_users_to_the_other()
+        public void Synchronize_Biometric_User_copies_each_device_users_to_the_other()
         {
             File.WriteAllLines(Path.Combine(devices, "127.0.0.1.users"), new string[] {
                 "1,Juan Cruz,1234,0,1,5551,,0:1:AAAA;6:1:BBBB",
@@ -118,7 +118,7 @@ namespace Tests
                 "2,Maria Reyes,,3,1,,,3:1:CCCC",
                 "7,Ana Lim,,0,1,,,2:1:DDDD" });
 
-            Run("Synchronize_Biometetric_User");
+            Run("Synchronize_Biometric_User");
 
             Assert.Contains("2,Maria Reyes,,3,1,,,3:1:CCCC", File.ReadAllLines(Path.Combine(devices, "127.0.0.1.users")));
             Assert.Contains("1,Juan Cruz,1234,0,1,5551,,0:1:AAAA;6:1:BBBB", File.ReadAllLines(Path.Combine(devices, "127.0.0.2.users")));
@@ -133,7 +133,7 @@ namespace Tests
             File.WriteAllLines(Path.Combine(devices, "127.0.0.3.users"), new string[] { "8,Jose Rizal,,0,1,,,1:1:EEEE" });
             Db.Execute("INSERT INTO biometric_access_devices (device_name, device_ip, device_port, device_number) VALUES ('Gate C','127.0.0.3',4370,3)");
 
-            Run("Synchronize_Biometetric_User");
+            Run("Synchronize_Biometric_User");
 
             Assert.Contains("2,Maria Reyes,,3,1,,,3:1:CCCC", File.ReadAllLines(Path.Combine(devices, "127.0.0.3.users")));
             Assert.Contains("8,Jose Rizal,,0,1,,,1:1:EEEE", File.ReadAllLines(Path.Combine(devices, "127.0.0.2.users")));

@@ -66,12 +66,12 @@ namespace Service_Application.Class
             set { _face_tmpdata = value; }
         }
 
-        private int _face_lenght;
+        private int _face_length;
 
-        public int face_lenght
+        public int face_length
         {
-            get { return _face_lenght; }
-            set { _face_lenght = value; }
+            get { return _face_length; }
+            set { _face_length = value; }
         }
 
         private bool _user_enabled;
@@ -82,7 +82,7 @@ namespace Service_Application.Class
             set { _user_enabled = value; }
         }
 
-        public List<Finger_Print_Information> lst_finter_print = new List<Finger_Print_Information>();
+        public List<Finger_Print_Information> lst_finger_print = new List<Finger_Print_Information>();
         public List<Bio_Communication> lst_dev_com = new List<Bio_Communication>();
     }
  

@@ -174,7 +174,7 @@ namespace Service_Application.Class
             }
         }
 
-        public List<Bio_Logs_Info> Retrive_Sorted_List()
+        public List<Bio_Logs_Info> Retrieve_Sorted_List()
         {
             List<Bio_Logs_Info> result = new List<Bio_Logs_Info>();
 
