@@ -66,7 +66,7 @@ namespace Service_Application
    this.serviceInstaller1.ServiceName = "Biometric Logs Service";
    this.serviceInstaller1.DisplayName = "Biometric Logs Service";
    this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-   ((System.Configuration.Install.Installer)(this.serviceInstaller1)).AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_AfterInstall);
+   this.serviceInstaller1.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_AfterInstall);
    // 
    // MyWindowsServiceInstaller
    // 

@@ -210,7 +210,6 @@ namespace Service_Application
                         int dwMinute = 0;
                         int dwSecond = 0;
                         int dwWorkCode = 0;
-                        int logCount = 0;
 
                         czkem.EnableDevice(1, false);
                         if (czkem.ReadGeneralLogData(1) == true)
@@ -239,8 +238,6 @@ namespace Service_Application
                                     + " " + dwHour.ToString() + ":" + dwMinute.ToString() + ":" + dwSecond.ToString() + ")", this.UDP_S_IP, this.UDP_S_Port);
                                 dbFunction.Logs_Action("Retrieved User BioLog (ID # " + this_bioLogsInfo.user_number + " - " + dwYear.ToString() + "-" + dwMonth.ToString() + "-" + dwDay.ToString()
                                     + " " + dwHour.ToString() + ":" + dwMinute.ToString() + ":" + dwSecond.ToString() + ")");
-
-                                logCount = (logCount + 1);
 
                                 lst.Add(this_bioLogsInfo.user_number);
                                 lst.Add(idwVerifyMode.ToString());
@@ -298,8 +295,7 @@ namespace Service_Application
 
         private void Retrieve_Save_Sorted_Logs()
         {
-            List<Bio_Logs_Info> lst_Logs = new List<Bio_Logs_Info>();
-            lst_Logs = dbFunction.Retrieve_Sorted_List();
+            List<Bio_Logs_Info> lst_Logs = dbFunction.Retrieve_Sorted_List();
 
             udpFunction.Send_UDP("0^_^Sorted BioLogs (" + lst_Logs.Count + ")", this.UDP_S_IP, this.UDP_S_Port);
             dbFunction.Logs_Action("Retrieved Sorted User BioLogs (" + lst_Logs.Count + ")");
@@ -414,9 +410,6 @@ namespace Service_Application
                     if (locks.get_Sync_Need() == true && locks.get_Accessing_Bio() == false && locks.get_Processing_AntiIDLE() == false)
                     {
                         locks.set_Synchronizing(true);
-                        DateTime dt = DateTime.Now;
-                        string Date_Time = dt.ToString("G");
-
                         dbFunctions.Logs_Action("Started Synchronizing Biometrics");
                         udpFunction.Send_UDP("4^_^Started Synchronizing Biometrics", this.UDP_S_IP, this.UDP_S_Port);
                         Synchronize_Biometric_User();
@@ -635,8 +628,6 @@ namespace Service_Application
         {
             try
             {
-                int itmp = to_be_upload.Count();
-                int isuccess = 0;
                 string tmp_ip = "";
 
                 zkemkeeper.CZKEM czkemBio = new zkemkeeper.CZKEM();
@@ -691,7 +682,6 @@ namespace Service_Application
                                     if (czkemBio.SetUserTmpExStr(1, sdwEnrollNumber, idwFingerIndex, iFlag, sTmpData))//upload templates information to the device
                                     {
                                         isTemplate = true;
-                                        isuccess++;
                                     }
 
                                     czkemBio.RefreshData(1);//the data in the device should be refreshed

@@ -28,20 +28,20 @@ namespace Service_Application.Class
         public Bio_Logs_Info Get_User_Fullname(string user_number)
         {
             Bio_Logs_Info result = new Bio_Logs_Info();
-            string test;
+            string padded_number;
             int diff;
 
             try
             {
                 if (Convert.ToInt32(user_number) < 9000)
                 {
-                    test = user_number;
-                    diff = 6 - test.Length;
+                    padded_number = user_number;
+                    diff = 6 - padded_number.Length;
                     for (int x = 0; x < diff; x++)
                     {
-                        test = "0" + test;
+                        padded_number = "0" + padded_number;
                     }
-                    user_number = test;
+                    user_number = padded_number;
                 }
 
                 string query = "SELECT emp_number,fn,mn,ln FROM users WHERE emp_number LIKE ?";
@@ -106,8 +106,6 @@ namespace Service_Application.Class
                 string query = "SELECT * FROM biometric_access_devices";
                 OdbcCommand command = new OdbcCommand(query);
                 DataTable table = dbConnection.DAL_RetrieveData(command);
-                int num_rows = table.Rows.Count;
-
                 foreach (DataRow row in table.Rows)
                 {
                     result.Add(new Bio_Communication
@@ -188,8 +186,6 @@ namespace Service_Application.Class
                 string query = "SELECT * FROM biometric_access_logs_complete WHERE transferred = 0 ORDER BY user_number, date_time ASC";
                 OdbcCommand command = new OdbcCommand(query);
                 DataTable table = dbConnection.DAL_RetrieveData(command);
-                int num_rows = table.Rows.Count;
-                
                 Bio_Logs_Info info = new Bio_Logs_Info();
                 foreach (DataRow row in table.Rows)
                 {
