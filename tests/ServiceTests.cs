@@ -58,7 +58,8 @@ namespace Tests
             {
                 try
                 {
-                    for (int tries = 0; !Db.Logged("Biometric Service Application Started") && tries < 30; tries++)
+                    // mono-service catches SIGTERM only once OnStart has returned
+                    for (int tries = 0; !CatchesSigterm(service) && tries < 30; tries++)
                     {
                         Thread.Sleep(500);
                     }
@@ -84,6 +85,18 @@ namespace Tests
             start.WorkingDirectory = Path.GetDirectoryName(exe);
             start.EnvironmentVariables["ZKEM_DEVICES"] = work;
             return Process.Start(start);
+        }
+
+        private static bool CatchesSigterm(Process service)
+        {
+            foreach (string line in File.ReadAllLines("/proc/" + service.Id + "/status"))
+            {
+                if (line.StartsWith("SigCgt:"))
+                {
+                    return (Convert.ToUInt64(line.Substring(7).Trim(), 16) & (1UL << 14)) != 0;
+                }
+            }
+            return false;
         }
 
         private static void Kill(Process service)
